@@ -52,7 +52,7 @@ namespace ShopToolkit.Core
 
             // STOP: cutting while the spindle is stopped.
             var noSpindle = s.Cuts
-                .Where(c => !c.InSubprogram && c.Spindle == SpindleDir.Off && c.Motion != "G00").ToList();
+                .Where(c => !c.InSubprogram && c.Spindle == SpindleState.Off && c.Motion != "G00").ToList();
             if (noSpindle.Count > 0)
                 findings.Add(new Finding
                 {

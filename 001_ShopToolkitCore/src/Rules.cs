@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ShopToolkit.Core
 {
-    public enum Level { Error, Warning, Note }
+    public enum Level { Stop, Check, Log }
 
     public sealed class Finding
     {

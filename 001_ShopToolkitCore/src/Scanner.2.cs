@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 namespace ShopToolkit.Core
 {
+    public enum SpindleState { Unknown, On, Off }
+
     /// <summary>A motion word in effect together with the modal state that applies to it.</summary>
     public sealed class CutEvent
     {
@@ -60,11 +62,11 @@ namespace ShopToolkit.Core
         public bool UsesUW;
         public bool ArcCentersAbsolute;
         public readonly List<ArcIssue> ArcIssues = new List<ArcIssue>();
-        public readonly List<(string factText, int line)> Hits = new List<(string, int)>();
+        public readonly List<(string rule, int Line)> Hits = new List<(string, int)>();
         /// <summary>
         /// Tool numbers paired with their H and D offset numbers.
         /// </summary>
-        public readonly List<(int tool, int h, int d)> ToolOffsets = new List<(int, int, int)>();
+        public readonly List<(int Line, int T, int H)> ToolOffsets = new List<(int, int, int)>();
 
         public string NotCnc;
         public bool Fragment;

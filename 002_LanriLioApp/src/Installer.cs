@@ -35,11 +35,11 @@ internal static class Installer
 
     /// <summary>
     /// Compares the running exe's folder with InstallDir, ignoring case and trailing backslashes,
-    /// so "...\MachiningDoctor\" and "...\machiningdoctor" match. An empty ProcessPath resolves
+    /// so "...\MachiningDoctor\" and "...\machiningdoctor" match. An empty ExecutablePath resolves
     /// against the current directory rather than throwing.
     /// </summary>
     public static bool RunningInstalled() =>
-        string.Equals(Path.GetFullPath(Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "").TrimEnd('\\'),
+        string.Equals(Path.GetFullPath(Path.GetDirectoryName(Application.ExecutablePath ?? "") ?? "").TrimEnd('\\'),
                       Path.GetFullPath(InstallDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
 
     public static bool IsInstalled() => File.Exists(InstalledExe);
@@ -84,7 +84,7 @@ internal static class Installer
     /// </summary>
     static IEnumerable<string> MastercamFiles() =>
         Assembly.GetExecutingAssembly().GetManifestResourceNames()
-            .Where(n => n.StartsWith("mastercam/")).Select(n => n["mastercam/".Length..]);
+            .Where(n => n.StartsWith("mastercam/")).Select(n => n.Substring("mastercam/".Length));
 
     /// <summary>Every "Shared Mastercam *" folder in Public Documents, with its Add-Ins path.</summary>
     public static List<string> MastercamAddInFolders()
@@ -102,7 +102,7 @@ internal static class Installer
     /// <summary>Versions that already carry the Machining Doctor buttons.</summary>
     public static List<string> MastercamWithButtons() =>
         MastercamAddInFolders()
-            .Where(a => File.Exists(Path.Combine(a, "MachiningDoctor_PostAndCheck.csx")))
+            .Where(a => File.Exists(Path.Combine(a, "SolriRo_PostAndCheck.csx")))
             .Select(a => Path.GetFileName(Path.GetDirectoryName(a)!))
             .ToList();
 
@@ -200,7 +200,7 @@ internal static class Installer
         // Asks the running copy to exit politely first; other MachiningDoctor processes get 3 s
         // each, then are killed. This process is excluded.
         Program.TrySend("exit", 1500);
-        var me = Environment.ProcessId;
+        var me = Process.GetCurrentProcess().Id;
         foreach (var p in Process.GetProcessesByName("MachiningDoctor").Where(p => p.Id != me))
             try { if (!p.WaitForExit(3000)) p.Kill(); } catch { }
     }
@@ -215,7 +215,7 @@ internal static class Installer
         // The exe may still be dying behind the pipe exit; retry until its handle is gone.
         for (var i = 0; ; i++)
         {
-            try { File.Copy(Environment.ProcessPath!, InstalledExe, true); break; }
+            try { File.Copy(Application.ExecutablePath, InstalledExe, true); break; }
             catch when (i < 10) { Thread.Sleep(400); }
         }
         WriteFiles(InstallDir, overwrite: true);

@@ -27,7 +27,7 @@ internal sealed class InstallerForm : Form
     {
         Text = Installer.ProductName + " " + Installer.Version + " setup";
         // Uses the icon of the running exe, which holds the setup.
-        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!;
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;

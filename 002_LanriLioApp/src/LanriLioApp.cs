@@ -96,8 +96,9 @@ public sealed class TrayApp : ApplicationContext
         // folder watched. Folders that do not exist yet are skipped until the next rebuild.
         foreach (var w in _watchers) w.Dispose();
         _watchers.Clear();
-        foreach (var (machine, folder) in _s.WatchFolders)
+        foreach (var kv in _s.WatchFolders)
         {
+            string machine = kv.Key, folder = kv.Value;
             if (!Directory.Exists(folder)) continue;
             var w = new FileSystemWatcher(folder) { EnableRaisingEvents = true, IncludeSubdirectories = false };
             // Watcher events fire on pool threads, so every touch of _pending takes its lock. Size
@@ -199,7 +200,7 @@ public sealed class TrayApp : ApplicationContext
             {
                 // Each connection gets a new single-use server, so only one line is read per
                 // client.
-                using var server = new NamedPipeServerStream("SolriRo.ShopToolkit.v1", PipeDirection.In);
+                using var server = new NamedPipeServerStream(Program.PipeName, PipeDirection.In);
                 server.WaitForConnection();
                 using var reader = new StreamReader(server);
                 string? line = reader.ReadLine();
@@ -232,7 +233,7 @@ public sealed class TrayApp : ApplicationContext
             var result = store.Check(file, AppSettings.LibraryDir);
             // Clean results show no panel unless ShowCleanResult is set. A result with no findings
             // also counts as all clean.
-            if (result.Findings.All(f => f.Level == Level.Clean) && !_s.ShowCleanResult) return;
+            if (result.Findings.All(f => f.Level == Level.Log) && !_s.ShowCleanResult) return;
             var panel = new ResultsPanel(result, machine, store, file);
             panel.Show();   // modeless, so the operator can keep working while it is up
         }
@@ -342,6 +343,5 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

@@ -14,11 +14,10 @@ public sealed class MachineSetupPanel : UserControl
     private readonly ComboBox _kind = new() { Width = 260, DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly ComboBox _control = new() { Width = 260, DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly ComboBox _gsys = new() { Width = 120, DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly TextBox _maxRpm = new() { Width = 120, PlaceholderText = "optional" };
+    private readonly TextBox _maxRpm = new() { Width = 120 };
     private readonly CheckBox _manualZ = new() { Text = "Z is manual (knee mill quill)", AutoSize = true };
-    private readonly TextBox _refs = new()
-        { Width = 300, PlaceholderText = "optional: folder of proven programs (read in place)" };
-    private readonly TextBox _watch = new() { Width = 300, PlaceholderText = "optional: folder your CAM posts to" };
+    private readonly TextBox _refs = new() { Width = 300 };
+    private readonly TextBox _watch = new() { Width = 300 };
     /// <summary>
     /// Becomes true only when the user edits the name, so switching Type stops replacing it from
     /// then on.

@@ -20,10 +20,10 @@ public sealed class ResultsPanel : Form
     {
         _machine = machine;
         _ncFile = ncFile;
-        // Logic-level findings get no row of their own; they are only counted into the "more in
-        // the log" note below, so clean means no stop or check findings even when logic ones
+        // Log-level findings get no row of their own; they are only counted into the "more in
+        // the log" note below, so clean means no stop or check findings even when log ones
         // exist.
-        var findings = r.Findings.Where(f => f.Level != Level.Logic).ToList();
+        var findings = r.Findings.Where(f => f.Level != Level.Log).ToList();
         bool hasStop = findings.Any(f => f.Level == Level.Stop);
         bool clean = findings.Count == 0;
 
@@ -70,7 +70,7 @@ public sealed class ResultsPanel : Form
         };
         foreach (var f in findings)
             body.Controls.Add(Item(f, w - 48));
-        int info = r.Findings.Count(f => f.Level == Level.Logic);
+        int info = r.Findings.Count(f => f.Level == Level.Log);
         if (info > 0)
             body.Controls.Add(new Label
             {

@@ -113,6 +113,13 @@ namespace ShopToolkit.Core
                         box[1] = Math.Max(box[1], r.Value[1]);
                     }
                 }
+
+                foreach (var g in ToolGroups(scan))
+                {
+                    if (!learned.ToolMedians.TryGetValue(g.Key, out var medians))
+                        learned.ToolMedians[g.Key] = medians = new List<double>();
+                    medians.Add(g.Value);
+                }
             }
 
             // With no programs both shares stay 0 instead of dividing by zero.

@@ -105,6 +105,7 @@ internal sealed class InstallerForm : Form
                     WorkingDirectory = Installer.InstallDir,
                 });
             DialogResult = DialogResult.OK;
+            Close();
             return;
         }
 

@@ -139,8 +139,8 @@ namespace ShopToolkit.Core
             if ((t.Kind == "drill" || t.Kind == "tap" || t.Kind == "mill") && !given.Contains("Diameter"))
             {
                 Match m;
-                if ((m = Regex.Match(d, @"(?<![\d.])(\d+)/(\d+)")).Success && int.Parse(m.Groups[2].Value) > 0)
-                    t.Diameter = double.Parse(m.Groups[1].Value) / double.Parse(m.Groups[2].Value);
+                if ((m = Regex.Match(d, @"(?<![\d.])(\d+)/([1-9]\d*)")).Success)
+                    t.Diameter = Number(m.Groups[1].Value) / Number(m.Groups[2].Value);
                 else if ((m = Regex.Match(d, @"(\d*\.?\d+)\s*MM\b")).Success)
                 {
                     t.Diameter = Number(m.Groups[1].Value);

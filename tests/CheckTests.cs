@@ -14,11 +14,11 @@ public class CheckTests
         "G01 Z-0.1\nG83 G98 Z-0.5 R0.1 F6.\nG80\nG91 G28 Z0. M05\nM30\n%\n";
 
     /// <summary>A new machine in a fresh ShopData, with the packs written beside the program as Main writes them.</summary>
-    static MachineStore NewMachine(string kind, string? referenceFolder = null)
+    static MachineStore NewMachine(string kind, string? referenceFolder = null, params string[] manualAxes)
     {
         Installer.WriteFiles(AppContext.BaseDirectory, false);
         var setup = new MachineSetup { Name = kind + " 1", Kind = kind, GCodeSystem = kind == "mill" ? "" : "A",
-                                       ReferenceFolder = referenceFolder };
+                                       ReferenceFolder = referenceFolder, ManualAxes = manualAxes.ToList() };
         return new MachineStore(ShopData.CreateMachine(Temp.Dir(), setup));
     }
 
@@ -38,6 +38,15 @@ public class CheckTests
         Assert.Equal(("zero-feed", 7), (result.Findings[0].Rule, result.Findings[0].FirstLine));
         Assert.Equal(("peck-no-q", 8), (result.Findings[1].Rule, result.Findings[1].FirstLine));
         Assert.Contains(result.Findings, f => f.Rule == "first-use" && f.Message.Contains("G83 (Peck drilling cycle)"));
+    }
+
+    [Fact]
+    public void RapidOnManualAxisIsNoZeroFeed()
+    {
+        var program = WriteProgram(Temp.Dir(), "knee.nc", "%\nO1\nG20 G90\nT1 M06\nG00 X0. Y0. Z0.1 S2000 M03\nG01 X1. F10.\nM30\n%\n");
+        var result = NewMachine("mill", null, "Z").Check(program, AppSettings.LibraryDir);
+
+        Assert.Equal(new[] { "manual-axis-move" }, result.Findings.Where(f => f.Level == Level.Stop).Select(f => f.Rule));
     }
 
     [Theory]

@@ -37,8 +37,8 @@ namespace ShopToolkit.Core
                 return result;
             }
 
-            // STOP: feed word missing (F0 or no F) on a cutting move.
-            var zeroFeed = s.Cuts.Where(c => !c.InSubprogram && (c.Feed == null || c.Feed == 0)).ToList();
+            // STOP: feed word missing (F0 or no F) on a cutting move; rapids need no feed.
+            var zeroFeed = s.Cuts.Where(c => !c.InSubprogram && c.Motion != "G00" && (c.Feed == null || c.Feed == 0)).ToList();
             if (zeroFeed.Count > 0)
                 findings.Add(new Finding
                 {

@@ -291,7 +291,7 @@ namespace ShopToolkit.Core
                 if (maxRevSet && S_in != null && S_in.Value != null) S = S_in.Value.Value;
                 if (lathe && G.Contains("G96") && b.First('D')?.Value is double dv && dv > 0)
                     S = dv;
-                else if (S_in != null && S_in.Value != null)
+                else if (!maxRevSet && S_in != null && S_in.Value != null)
                 {
                     sValue = S_in.Value.Value;
                     r.Speeds.Add(new SpindleEvent { Line = b.LineNumber, Tool = curTool, Css = css,

@@ -99,6 +99,7 @@ public sealed class ResultsPanel : Form
         {
             _autoClose.Tick += (_, _) => Close();
             _autoClose.Start();
+            FormClosed += (_, _) => _autoClose.Dispose();
         }
         AcceptButton = close;
     }

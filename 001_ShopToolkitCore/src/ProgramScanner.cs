@@ -24,25 +24,25 @@ namespace ShopToolkit.Core
         static bool IsFragment(List<Block> blocks)
         {
             var first = blocks.FirstOrDefault(b => b.Words.Count > 0);
-            bool agrees(Block b) => b.Has('N')
+            bool lateLineNumber(Block b) => b.Has('N')
                 && b.First('N')!.Value is double n && n >= 20;
             if (first == null) return false;
             if (first.Text.TrimStart().StartsWith("%") || first.Has('O')) return false;
             // Any % or O anywhere marks a whole program, not only on the first line.
             if (blocks.Any(b => b.Text.TrimStart().StartsWith("%") || b.Has('O'))) return false;
             var codes = first.All('G').Select(w => w.CodeKey()).ToList();
-            bool ok = codes.Contains("G01") || codes.Contains("G02") || codes.Contains("G03") || agrees(first);
+            bool startsMidCut = codes.Contains("G01") || codes.Contains("G02") || codes.Contains("G03") || lateLineNumber(first);
             // Without a leading motion or N number, a fragment still shows
             // no T/S/F before its first cutting move.
-            bool noIo = true;
+            bool noToolSpeedFeed = true;
             foreach (var b in blocks)
             {
-                if (b.Has('T') || b.Has('S') || b.Has('F')) { noIo = false; break; }
+                if (b.Has('T') || b.Has('S') || b.Has('F')) { noToolSpeedFeed = false; break; }
                 var cs = b.All('G').Select(w => w.CodeKey());
                 if (cs.Contains("G01") || cs.Contains("G02")) break;
                 if (cs.Contains("G03")) break;
             }
-            return ok || noIo;
+            return startsMidCut || noToolSpeedFeed;
         }
 
         public static ProgramScan Scan(string file, string text, MachineSetup m)
@@ -53,7 +53,7 @@ namespace ShopToolkit.Core
 
             string motion = null, feedMode = null;
             string curTool = null, millCycle = null;
-            double? feed = null, S = null, sValue = null;
+            double? feed = null, clamp = null, sValue = null;
             bool css = false, toolOff = false, toolChangedNoTlo = false;
             var spindle = SpindleState.Unknown;
             bool inSub = false, programEnded = false;
@@ -227,7 +227,7 @@ namespace ShopToolkit.Core
                 }
             }
 
-            List<string> ShowCodes(Block b)
+            List<string> RecordCodes(Block b)
             {
                 var G = b.All('G').Where(w => !w.IsMacro).Select(w => w.CodeKey()).ToList();
                 var M = b.All('M').Where(w => !w.IsMacro).Select(w => w.CodeKey()).ToList();
@@ -248,7 +248,7 @@ namespace ShopToolkit.Core
                 var G = b.All('G').Where(w => !w.IsMacro).Select(w => w.CodeKey()).ToList();
                 var M = b.All('M').Where(w => !w.IsMacro).Select(w => w.CodeKey()).ToList();
                 cur = b; curG = G; curM = M;
-                G = ShowCodes(b);
+                G = RecordCodes(b);
 
                 if (G.Contains("G90.1")) r.ArcCentersAbsolute = true;
                 // A new O number counts as a subprogram only after some cutting has been recorded,
@@ -286,16 +286,16 @@ namespace ShopToolkit.Core
                 if (G.Contains("G96")) css = true;
                 if (G.Contains("G97")) css = false;
 
-                Word S_in = b.First('S');
+                Word sWord = b.First('S');
                 bool maxRevSet = lathe && (sysA ? G.Contains("G50") : G.Contains("G92"));
-                if (maxRevSet && S_in != null && S_in.Value != null) S = S_in.Value.Value;
+                if (maxRevSet && sWord != null && sWord.Value != null) clamp = sWord.Value.Value;
                 if (lathe && G.Contains("G96") && b.First('D')?.Value is double dv && dv > 0)
-                    S = dv;
-                else if (!maxRevSet && S_in != null && S_in.Value != null)
+                    clamp = dv;
+                else if (!maxRevSet && sWord != null && sWord.Value != null)
                 {
-                    sValue = S_in.Value.Value;
+                    sValue = sWord.Value.Value;
                     r.Speeds.Add(new SpindleEvent { Line = b.LineNumber, Tool = curTool, Css = css,
-                                                    S = S_in.Value.Value, Clamp = S });
+                                                    S = sWord.Value.Value, Clamp = clamp });
                 }
 
                 if (b.First('T') is Word tw && !tw.IsMacro)
@@ -327,8 +327,8 @@ namespace ShopToolkit.Core
                     feed = -1;   // indeterminate after the call
                 }
 
-                if (b.First('F') is Word f_)
-                    feed = f_.IsMacro ? -1 : f_.Value;
+                if (b.First('F') is Word fw)
+                    feed = fw.IsMacro ? -1 : fw.Value;
 
                 if (b.Has('U') || b.Has('W')) r.UsesUW |= lathe;    // relative axis words
 
@@ -394,7 +394,7 @@ namespace ShopToolkit.Core
                     r.Cuts.Add(ev);
                     // CSS needs a maximum speed clamp set by G50 or G92; each cutting line without
                     // one is listed once.
-                    if (!inSub && lathe && css && S == null && !r.CssWithoutClamp.Contains(b.LineNumber))
+                    if (!inSub && lathe && css && clamp == null && !r.CssWithoutClamp.Contains(b.LineNumber))
                         r.CssWithoutClamp.Add(b.LineNumber);
                     // A Z move after a tool change without G43 cuts with the previous tool's
                     // length offset.
@@ -444,7 +444,7 @@ namespace ShopToolkit.Core
                 var ua = a == 'Z' ? 'W' : a == 'X' ? 'U' : a == 'Y' ? 'V' : ' ';
                 var uw = (lathe && sysA) ? b.First(ua) : null;
                 if (uw is Word uu)
-                    d[a] = !uu.IsMacro ? (p[a].HasValue && uu.Value.HasValue ? p[a].Value + (uu.Value.Value * f) : (double?)null) : (double?)null;
+                    d[a] = !uu.IsMacro ? (p[a].HasValue && uu.Value.HasValue ? p[a].Value + (uu.Value.Value * f) : (double?)null) : null;
             }
             return d;
         }
@@ -456,8 +456,8 @@ namespace ShopToolkit.Core
             // U, H or incremental mode make the polar endpoint relative, so the tracked point is
             // dropped rather than guessed.
             if ((b.Has('U') || b.Has('H')) || inc) { px = pc = null; return; }
-            if (x != null) px = x.IsMacro ? (double?)null : x.Value;
-            if (c != null) pc = c.IsMacro ? (double?)null : c.Value;
+            if (x != null) px = x.IsMacro ? null : x.Value;
+            if (c != null) pc = c.IsMacro ? null : c.Value;
             if (!arc || b.Has('R') || ox == null || oc == null || px == null || pc == null) return;
             var i = b.First('I'); var j = b.First('J');
             if (i == null && j == null) return;

@@ -21,7 +21,7 @@ namespace ShopToolkit.Core
             };
 
             var findings = new List<Finding>();
-            int R = learned?.ReferencePrograms ?? 0;
+            int referencePrograms = learned?.ReferencePrograms ?? 0;
             // Any kind other than "mill" is handled as a lathe.
             bool lathe = m.Kind != "mill";
 
@@ -75,7 +75,7 @@ namespace ShopToolkit.Core
                         Level = Level.Stop, Rule = "rpm-over-max", FirstLine = over[0].Line,
                         Count = over.Count,
                         Message = $"Spindle speed S{over[0].S:0} is over this machine's maximum of {m.MaxRpm:0} rpm.",
-                        Why = $"Maximum from the machine setup or parameter backup.",
+                        Why = "Maximum from the machine setup or parameter backup.",
                         Suggestion = "Lower the speed for this tool.",
                         Calculator = "speeds",
                     });
@@ -87,7 +87,7 @@ namespace ShopToolkit.Core
                     {
                         Level = Level.Stop, Rule = "clamp-over-max", FirstLine = clampOver[0].Line,
                         Message = $"Spindle clamp {clampOver[0].Clamp:0} rpm is over this machine's maximum of {m.MaxRpm:0}.",
-                        Why = $"Maximum from the machine setup or parameter backup.",
+                        Why = "Maximum from the machine setup or parameter backup.",
                         Suggestion = "Set the clamp at or below the machine maximum.",
                     });
             }
@@ -107,7 +107,7 @@ namespace ShopToolkit.Core
             // Mill: Z cutting move after a tool change with no tool length offset (G43).
             if (!lathe && s.ZWithoutTlo.Count > 0)
             {
-                bool used = learned != null && R > 0;
+                bool used = learned != null && referencePrograms > 0;
                 // When learned data is missing, high is true by short-circuit, so learned.G43Share
                 // is never read on a null reference.
                 bool high = !used || learned.G43Share >= 0.2;
@@ -152,7 +152,7 @@ namespace ShopToolkit.Core
                 // The learned habit only softens the middle band (above 1, below 5); it needs at
                 // least MinProgramsUnusual reference programs and at least half of them leaving
                 // the mode unset.
-                bool learnedNever = learned != null && R >= cfg.MinProgramsUnusual
+                bool learnedNever = learned != null && referencePrograms >= cfg.MinProgramsUnusual
                                     && learned.FeedModeUnsetShare >= 0.5;
                 // Feeds of 5 or more cannot be per-rev on a lathe, so they are taken as per-minute
                 // and STOP; for example, a max F of 0.2 logs, 2.5 checks, and 120 stops.
@@ -203,7 +203,7 @@ namespace ShopToolkit.Core
                     {
                         Level = Level.Log, Rule = "first-use", FirstLine = kv.Value[0], Count = kv.Value.Count,
                         Message = $"First use on this machine of {code} ({pack.Codes[code].meaning}).",
-                        Why = $"Standard for this control; not in the {R} reference programs.",
+                        Why = $"Standard for this control; not in the {referencePrograms} reference programs.",
                         Suggestion = "No action needed.",
                     });
                 }
@@ -215,13 +215,11 @@ namespace ShopToolkit.Core
                         Message = post != null
                             ? $"{code}: your post says \"{post}\"."
                             : $"{code} is not a standard code for this control (builder code?).",
-                        Why = $"Not in the standard code list for this control.",
-                        Suggestion = $"Check it against the machine's M-code list.",
+                        Why = "Not in the standard code list for this control.",
+                        Suggestion = "Check it against the machine's M-code list.",
                     });
                 }
             }
-
-            // ---- the rest of the rule list ----
 
             // STOP: G28/G30 without U/W.
             Add("g28-absolute", Level.Stop, "G28/G30 home return in absolute mode (G90) with an axis value.",

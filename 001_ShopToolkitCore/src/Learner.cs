@@ -150,19 +150,19 @@ namespace ShopToolkit.Core
             var r = new Dictionary<string, double>();
 
             // Keys look like "T1|F|G95", with "default" when no feed mode was in effect.
-            foreach (var cut in s.Cuts.Where(c => c.Tool != null).GroupBy(c => "T" + c.Tool + "|F|" + (c.FeedMode ?? "default")))
+            foreach (var group in s.Cuts.Where(c => c.Tool != null).GroupBy(c => "T" + c.Tool + "|F|" + (c.FeedMode ?? "default")))
             {
                 // A group holding a feed of -1 is skipped.
-                if (cut.Any(c => c.Feed == -1)) continue;
+                if (group.Any(c => c.Feed == -1)) continue;
                 // Missing and zero feeds are left out of the median; a group with none adds no
                 // key.
-                var feeds = cut.Where(c => c.Feed > 0).Select(c => c.Feed.Value).ToList();
-                if (feeds.Count > 0) r[cut.Key] = Median(feeds);
+                var feeds = group.Where(c => c.Feed > 0).Select(c => c.Feed.Value).ToList();
+                if (feeds.Count > 0) r[group.Key] = Median(feeds);
             }
             // Keys look like "T1|S|css" or "T1|S|rpm", so constant surface speed and rpm are never
             // mixed.
-            foreach (var cut in s.Speeds.Where(x => x.Tool != null && x.S > 0).GroupBy(x => "T" + x.Tool + "|S|" + (x.Css ? "css" : "rpm")))
-                r[cut.Key] = Median(cut.Select(x => x.S));
+            foreach (var group in s.Speeds.Where(x => x.Tool != null && x.S > 0).GroupBy(x => "T" + x.Tool + "|S|" + (x.Css ? "css" : "rpm")))
+                r[group.Key] = Median(group.Select(x => x.S));
             return r;
         }
 

@@ -1,13 +1,12 @@
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace LanriLio.App;
 
 /// <summary>
-/// Per-user install, launched as "MachiningDoctor.exe --setup". No admin rights:
+/// Per-user install, opened when MachiningDoctor.exe starts outside its install folder. No admin rights:
 /// the program lands under %LOCALAPPDATA%, and the Mastercam buttons are copied
 /// into the Add-Ins folder of every "Shared Mastercam" folder in Public Documents.
 /// </summary>

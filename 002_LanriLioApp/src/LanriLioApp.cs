@@ -77,7 +77,7 @@ public sealed class TrayApp : ApplicationContext
         m.Items.Add("Check a program...", null, (_, _) => PickAndCheck());
         m.Items.Add(new ToolStripSeparator());
         m.Items.Add("Open ShopData folder", null, (_, _) => OpenFolder(_s.ShopData));
-        m.Items.Add("SolriRo calculators", null, (_, _) => Open("https://www.solriro.com/calculators/"));
+        m.Items.Add("SolriRo calculators", null, (_, _) => Open(Calculators.Index));
         m.Items.Add("About", null, (_, _) => System.Windows.Forms.MessageBox.Show(
             $"SolriRo Shop Toolkit {Installer.Version} (Free)\n\nBuilt by Pat Lane\nshoptools.example", "About"));
         m.Items.Add("About the full toolkit", null, (_, _) => System.Windows.Forms.MessageBox.Show(
@@ -176,13 +176,13 @@ public sealed class TrayApp : ApplicationContext
             // An empty machine falls back to the shop default; the post name
             // is remembered for that machine the first time it arrives.
             var machine = a.Length > 2 && a[2] != "" ? a[2] : _s.DefaultMachine;
-            var realPostName = a.Length > 3 ? a[3] : "";
+            var postName = a.Length > 3 ? a[3] : "";
             // The first machine seen for a post name wins. Later requests with the same post never
             // overwrite it.
-            if (realPostName != "" && machine != ""
-                && !_s.MastercamMachines.ContainsKey(realPostName))
+            if (postName != "" && machine != ""
+                && !_s.MastercamMachines.ContainsKey(postName))
             {
-                _s.MastercamMachines[realPostName] = machine;
+                _s.MastercamMachines[postName] = machine;
                 _s.Save();
             }
             Check(a[1], machine);

@@ -46,7 +46,7 @@ public sealed class ResultsPanel : Form
         // it sits above the taskbar.
         Bounds = new Rectangle(work.Right - w - 12, work.Bottom - h - 12, w, h);
 
-        var header = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = hasStop ? StopRed : clean ? Plate : Plate };
+        var header = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = hasStop ? StopRed : Plate };
         var title = new Label
         {
             Dock = DockStyle.Fill, ForeColor = Color.White, Padding = new Padding(14, 6, 10, 0),
@@ -80,11 +80,11 @@ public sealed class ResultsPanel : Form
         var buttons = new FlowLayoutPanel
         {
             Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft,
-            Padding = new Padding(8, 6, 8, 6), BackColor = Color.FromArgb(231, 236, 239)
+            Padding = new Padding(8, 6, 8, 6), BackColor = Paper
         };
         var close = Btn(clean ? "Close" : "Got it", (_, _) => Close(), primary: true);
         buttons.Controls.Add(close);
-        buttons.Controls.Add(Btn("Calculators", (_, _) => Open("https://www.solriro.com/calculators/")));
+        buttons.Controls.Add(Btn("Calculators", (_, _) => Open(Calculators.Index)));
         buttons.Controls.Add(Btn("Open program", (_, _) => Open(_ncFile)));
 
         // Dock order matters: the Fill body is added first so the later-added Bottom and Top bars

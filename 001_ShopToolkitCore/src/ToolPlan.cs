@@ -46,10 +46,10 @@ namespace ShopToolkit.Core
                 if (t != null && !t.IsMacro && t.Value != 0 && seen.Add(t.Value.Value))
                 {
                     int v = (int)t.Value.Value;
-                    bool ttoo = treatAllAsTurning && t.Raw.Count(char.IsDigit) >= 3;
+                    bool toolAndOffset = treatAllAsTurning && t.Raw.Count(char.IsDigit) >= 3;
                     var tool = new PlannedTool
                     {
-                        Number = ttoo ? v / 100 : v, Offset = ttoo ? v % 100 : v,
+                        Number = toolAndOffset ? v / 100 : v, Offset = toolAndOffset ? v % 100 : v,
                         TCode = "T" + t.Raw,
                         Operation = b.Comment ?? string.Join(" ", comments),
                     };

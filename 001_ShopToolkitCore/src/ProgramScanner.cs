@@ -102,7 +102,7 @@ namespace ShopToolkit.Core
                 // G28/G30 in absolute mode with a zero or negative Z (or X/Z on a lathe) moves
                 // through that point first, which can drive the tool into the part.
                 if (rapid && !G.Contains("G91") && !incremental
-                    && b.Words.Any(w => !w.IsMacro && w.Value <= 0 && w.Letter == (lathe ? (w.Letter == 'X' || w.Letter == 'Z' ? w.Letter : '\0') : 'Z')))
+                    && b.Words.Any(w => !w.IsMacro && w.Value <= 0 && (lathe ? w.Letter == 'X' || w.Letter == 'Z' : w.Letter == 'Z')))
                     r.Hits.Add(("g28-absolute", n));
                 if (!G.Contains("G04") && !G.Contains("G10") && !G.Contains("G65") && !M.Contains("M98"))
                     foreach (var w in b.Words)

@@ -75,31 +75,31 @@ public static class GCodeReader
             return b.Comment != null ? b : null;
         }
 
-        int i2 = 0;
-        while (i2 < s.Length)
+        int pos = 0;
+        while (pos < s.Length)
         {
-            char letter = char.ToUpperInvariant(s[i2]);
-            if (char.IsWhiteSpace(letter)) { i2++; continue; }
+            char letter = char.ToUpperInvariant(s[pos]);
+            if (char.IsWhiteSpace(letter)) { pos++; continue; }
             // Digits or symbols with no letter before them are skipped, not attached to any word.
-            if (letter < 'A' || letter > 'Z') { i2++; continue; }
+            if (letter < 'A' || letter > 'Z') { pos++; continue; }
 
-            i2++;
-            int valueStart = i2;
+            pos++;
+            int valueStart = pos;
             int bracket = 0;
-            while (i2 < s.Length)
+            while (pos < s.Length)
             {
-                char c = s[i2];
-                if (c == '[') { bracket++; i2++; continue; }
-                if (c == ']') { bracket--; i2++; continue; }
+                char c = s[pos];
+                if (c == '[') { bracket++; pos++; continue; }
+                if (c == ']') { bracket--; pos++; continue; }
                 // Inside brackets letters belong to the expression, so "X[#1+SIN[30]]" stays one
                 // word.
-                if (bracket != 0) { i2++; continue; }
+                if (bracket != 0) { pos++; continue; }
                 if (char.IsLetter(c)) break;
-                i2++;
+                pos++;
             }
 
             // Spaces are removed so "X 1. 5" reads as "X1.5".
-            string raw = s.Substring(valueStart, i2 - valueStart).Replace(" ", "");
+            string raw = s.Substring(valueStart, pos - valueStart).Replace(" ", "");
             var w = new Word { Letter = letter, Raw = raw };
 
             // A word holding a variable or expression has no literal value.
